@@ -1,0 +1,7 @@
+using System.IO;
+namespace FNReplayStats;
+
+/// <summary>
+/// Pairs an update's version with its directory.
+/// </summary>
+public sealed record PreparedUpdate(Version Version, string Directory);
