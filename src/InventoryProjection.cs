@@ -156,7 +156,7 @@ public static class InventoryProjection
             if (held?.InstanceId is { } heldId && removedInstances.Contains(heldId)) { active = null; activeInstance = null; droppedActive = null; continue; }
             if (held is not null && HotbarItem(held.ItemId))
             {
-                var index = IndexOf(held);
+                var index = IndexOfItem(held);
                 if (held.Count == 0) // An explicit zero marks a dropped weapon, not an empty weapon slot.
                 {
                     if (index >= 0) slots[index] = null;
@@ -193,7 +193,7 @@ public static class InventoryProjection
         }
 
         int IndexOf(CarriedItem[] slots, string id) => Array.FindIndex(slots, item => item?.ItemId == id);
-        int IndexOf(CarriedItem item)
+        int IndexOfItem(CarriedItem item)
         {
             // An ESD item with an instance id matches its own instance, or a same-id slot that has
             // no instance yet.
@@ -208,7 +208,7 @@ public static class InventoryProjection
             if (!HotbarItem(item.ItemId) || item.Count == 0 || item.InstanceId is { } removed && removedInstances.Contains(removed))
                 return -1;
             if (IsEsdItem(item.ItemId) && hasSpriteHistory && !ownedSprite) return -1;
-            var reusable = IndexOf(item);
+            var reusable = IndexOfItem(item);
             if (reusable >= 0)
             {
                 // Only a sprite replaces the existing entry, adopting its instance id. Other items

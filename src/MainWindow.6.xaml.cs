@@ -142,24 +142,3 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
     bool RosterRowSelected(RosterEntry row) => ReferenceEquals(row.Player, selectedPlayer);
     static bool FinalEliminationOf(Participant p, Elimination e) => Analytics.Final(e) && p.Id is not null && e.VictimId==p.Id;
 }
-public static class ReplayVersion
-{
-    /// <summary>
-    /// The version needs a two-digit minor followed by a non-digit or the end. Leading zeros are
-    /// dropped from the major: "release-07.40" gives "7.40".
-    /// </summary>
-    public static string? Parse(string value)=>Regex.Match(value,@"(?:release[-_]|^)(\d{1,3})[._](\d{2})(?:\D|$)",RegexOptions.IgnoreCase) is{Success:true} match
-        ?$"{int.Parse(match.Groups[1].Value)}.{match.Groups[2].Value}":null;
-}
-public record ArchiveChoice(string Version,string Path,string? MapFile,string? MapMetaFile,Dictionary<string,string>? MapFiles,int Chapter=0,int Season=0)
-{
-    public string Name=>Version;
-    /// <summary>
-    /// A non-empty MapFiles takes precedence. Otherwise a lone MapFile is exposed as mode "br",
-    /// matching ImageFor.
-    /// </summary>
-    public IReadOnlyList<string> Modes=>MapFiles?.Count>0?MapFiles.Keys.ToList():MapFile is null?new List<string>():new List<string>{"br"};
-    public string? ImageFor(string mode)=>MapFiles?.Count>0
-        ?MapFiles.TryGetValue(mode,out var archive)?archive:null
-        :mode=="br"?MapFile:null;
-}

@@ -13,8 +13,8 @@ public record Participant(
     bool Owner, List<RoutePoint> Route, Position Death)
 {
     // Marks server-controlled rows; NpcEvidence records why the row was classed that way.
-    public bool Npc { get; init; }
-    public string NpcEvidence { get; init; }
+    public bool Npc { get; set; }
+    public string NpcEvidence { get; set; }
     /// <summary>
     /// Npc is checked first, so a row flagged as both Npc and Bot reports "NPC".
     /// </summary>
@@ -45,7 +45,7 @@ public record Elimination(
     // Weapon named by the elimination, and how it was established.
     public string? WeaponId { get; init; }
     public string WeaponEvidence { get; init; }
-    public double? DistanceMeters { get; init; }
+    public double? DistanceMeters { get; set; }
     // The game's own damage cause code, when the event carried one.
     public int? CauseCode { get; init; }
     public bool EventWeaponCode { get; init; }
@@ -53,7 +53,7 @@ public record Elimination(
 
 // One occupied hotbar slot, resolved to a catalog item. Count/Ammo/Slot are null
 // wherever the values were not known.
-public record CarriedItem(string ItemId, int? Count, int? Ammo, ushort? Slot)
+public record CarriedItem(string ItemId, int? Count, int? Ammo = null, ushort? Slot = null)
 {
     // The item instance backing this slot.
     public string? InstanceId { get; init; }

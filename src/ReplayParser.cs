@@ -233,7 +233,7 @@ public sealed class ReplayParser
         // The weapon lookup runs after both sources are merged, so event-derived eliminations get
         // a weapon too.
         match.Eliminations = match.Eliminations
-            .Select(e => { var f = reader.FatalWeapon(e); return e with { WeaponId = f.Id, WeaponEvidence = f.Evidence }; })
+            .Select(e => { var f = reader.FatalWeapon(e); return e with { WeaponId = f.Item, WeaponEvidence = f.Evidence }; })
             .ToList();
 
         // Circles without a next centre or with a zero radius are dropped, and identical repeats

@@ -3,7 +3,6 @@ using FortniteReplayReader;
 using FortniteReplayReader.Models.NetFieldExports;
 using FortniteReplayReader.Models.NetFieldExports.AI;
 using FortniteReplayReader.Models.NetFieldExports.RPC;
-using FortniteReplayReader.Models.Events;
 using FortniteReplayReader.Models.NetFieldExports.Weapons;
 using Unreal.Core;
 using Unreal.Core.Contracts;

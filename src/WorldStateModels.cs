@@ -1,5 +1,11 @@
 namespace FNReplayStats;
 
+/// <summary>A world point in Unreal centimetres.</summary>
+public record Position(double X, double Y, double Z);
+
+/// <summary>Time is in replay seconds; Airborne marks skydiving or an open parachute.</summary>
+public record RoutePoint(double Time, Position Position, bool Airborne);
+
 public record Storm(Position Center, double Radius, double Start, double End);
 
 public record BusFlight(Position Start, Position End, double StartTime, double EndTime);
