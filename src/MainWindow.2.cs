@@ -254,6 +254,28 @@ public partial class MainWindow : Window
         SetStatus(added ? $"{row.Name} added to {list.Name}" : $"{row.Name} is already in {list.Name}");
     }
 
+    /// <summary>Asks for a new list's name and creates it; null when cancelled.</summary>
+    private long? CreateListDialog()
+    {
+        var input = new TextBox { Margin = new Thickness(16, 16, 16, 8), MinWidth = 340 };
+        var notify = new CheckBox { Content = "Notify when a replay with a member is imported", Margin = new Thickness(16, 0, 16, 0) };
+        var create = new Button { Content = "CREATE LIST", Margin = new Thickness(16), IsDefault = true };
+        var content = new StackPanel();
+        content.Children.Add(input);
+        content.Children.Add(notify);
+        content.Children.Add(create);
+        var dialog = new Window { Title = "New player list", Owner = this, Width = 440, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = ColorBrush("#160A2C"), Content = content, ResizeMode = ResizeMode.NoResize };
+        long? id = null;
+        dialog.Loaded += (_, _) => input.Focus();
+        create.Click += (_, _) =>
+        {
+            // The dialog stays open with the message when the name is refused.
+            try { id = db.CreatePlayerList(input.Text, notify.IsChecked == true); dialog.DialogResult = true; }
+            catch (ArgumentException error) { MessageBox.Show(dialog, error.Message); }
+        };
+        return dialog.ShowDialog() == true ? id : null;
+    }
+
     // ===== Item collection =====
 
     private static bool OwnMatch(Match match, string account, bool ambiguous) => !ambiguous && (match.Focus(account)?.Owner ?? false);

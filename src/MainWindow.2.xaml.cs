@@ -4,7 +4,6 @@ using System.IO;
 using System.Text.Encodings.Web;
 using System.Text.RegularExpressions;
 using System.Text.Json;
-using Unreal.Core.Models.Enums;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -37,6 +36,9 @@ public partial class MainWindow : Window
     private CollectionRow[] collectionRows = [];
     private bool rewardCollectionDirty = true;
     private bool spriteCollectionDirty = true;
+    private readonly Task<ReplayOverview?> overviewLoad;
+    private readonly Task<(Database Database, List<Match> RecentMatches)> databaseLoad;
+    private readonly Task<(Catalog, SeasonCatalog, BundledMapArchive, OutfitImages, OutfitImages)> catalogLoad;
     public MainWindow()
     {
         try { settings = Settings.Load(); }
@@ -48,13 +50,13 @@ public partial class MainWindow : Window
         // The account id is copied into a local before the background task starts, so the task
         // does not read settings while it runs.
         var startupAccount = settings.PlayerAccountId;
-        var overviewLoad = Task.Run(() => LocalStore.CreateOverview(startupAccount));
-        var databaseLoad = Task.Run(() =>
+        overviewLoad = Task.Run(() => ReplayOverview.Load(Settings.DataFolder, startupAccount));
+        databaseLoad = Task.Run(() =>
         {
             var startupDb = new Database(System.IO.Path.Combine(Settings.DataFolder, "replays.db"));
             return (startupDb, startupDb.LoadRecent(31));
         });
-        var catalogLoad = Task.Run(() => (new Catalog(), new SeasonCatalog(), new BundledMapArchive(null), new OutfitImages("", "fnitem"), new OutfitImages("", "fnweapon")));
+        catalogLoad = Task.Run(() => (new Catalog(), new SeasonCatalog(), new BundledMapArchive(), new OutfitImages("", "fnitem"), new OutfitImages("", "fnweapon")));
         seasonThemes = SeasonThemes.Load(null);
         SeasonThemes.Apply(SeasonThemes.Resolve(seasonThemes, settings.Theme));
         InitializeComponent();
@@ -99,52 +101,14 @@ public partial class MainWindow : Window
         // These tasks were started before InitializeComponent, so loading runs while the window is
         // built. If the overview or catalog fails, ready stays false and db is never assigned, so
         // RefreshData and the monitor never run.
-        ContentRendered += async (_, _) =>
-        {
-            try
-            {
-                overview = await overviewLoad;
-                catalog = (await catalogLoad).Item1;
-            }
-            catch (Exception ex) { Scope.Text = "The local library could not be opened: " + ex.Message; return; }
-            ShowOverview(overview);
-            ready = true;
-            var (startupDb, loadedMatches) = await databaseLoad;
-            db = startupDb;
-            // catalogLoad already finished above; awaiting it again returns the same tuple without
-            // reloading.
-            var startupLoadedImages = await catalogLoad;
-            asSeasons = startupLoadedImages.Item2;
-            mapArchive = startupLoadedImages.Item3;
-            sprites = startupLoadedImages.Item4;
-            rawSprites = startupLoadedImages.Item5;
-            _ = RecoverReplayLibrary(loadedMatches);
-            roster = await Task.Run(BuildRelatedPlayersRoster);
-            seasons = await Task.Run(() => SeasonCatalog.Merge(new SeasonCatalog(), asSeasons));
-            ConfigureMonitor();
-            RefreshData(loadedMatches).FireAndForget("Library refresh");
-            refreshGameplayVersion().FireAndForget("Gameplay reference check");
-            refreshMapData().FireAndForget("EU Fortnite Stats map data check");
-            refreshSourceCatalogs().FireAndForget("Optional Fortnite.gg catalog check");
-        };
+        ContentRendered += OnContentRendered;
         // The first timed check comes one interval, 6 hours, after Loaded.
         Loaded += (_, _) => updateTimer.Start();
         updateTimer.Tick += async (_, _) => { if (settings.AutoUpdate) await CheckForUpdates(); };
         // The first Closing pass cancels the close so the monitor can be disposed asynchronously.
         // The Close() at the end re-enters this handler, which returns early because closing is
         // set, and the window then really closes.
-        Closing += async (_, e) =>
-        {
-            if (closing) return;
-            e.Cancel = true; closing = true;
-            playback.Stop(); lifetime.Cancel();
-            updateTimer.Stop(); scanTimer.Stop(); statusHideTimer.Stop();
-            // The window is disabled while disposal is awaited, so no input reaches handlers that
-            // are being torn down.
-            fullscreen?.Close(); mapLoad?.Cancel(); notifications.Dispose(); IsEnabled = false;
-            if (monitor is not null) await monitor.DisposeAsync();
-            Close();
-        };
+        Closing += WindowClosing;
     }
 
     private void ConfigureMonitor()
@@ -176,6 +140,20 @@ public partial class MainWindow : Window
         monitor.Imported += match => { if (!closing) NotifyListEncounters(match); };
         // The monitor is always created here but only starts watching once startupComplete is set.
         if (startupComplete) monitor.Start();
+    }
+
+    /// <summary>
+    /// Runs on the monitor's thread: the match's list encounters are claimed there, then shown on
+    /// the UI thread when import notices are on or a list was encountered.
+    /// </summary>
+    private void NotifyListEncounters(Match match)
+    {
+        var encounters = db.ClaimListEncounters(match);
+        Dispatcher.BeginInvoke(() =>
+        {
+            if (!closing && (settings.ImportNotifications || encounters.Count > 0))
+                notifications.Imported(match, settings.ImportNotifications, encounters);
+        });
     }
     private async Task RefreshImports()
     {
@@ -211,19 +189,19 @@ public partial class MainWindow : Window
             var account = settings.PlayerAccountId;
             // Matches where the selected account did not take part are left out of every career
             // figure.
-            var active = matches.Select(m => (m, self: m.Participants.FirstOrDefault(p => p.Account.Equals(account, StringComparison.OrdinalIgnoreCase)))).Where(x => x.self is not null).ToList();
-            var selfWins = active.Count(x => x.self!.Placement == 1);
+            var active = matches.Select(Tracked).Where(x => x.Item2 is not null).Select(x => (Match: x.Item1, Player: x.Item2!)).ToList();
+            var selfWins = active.Count(x => MemberPlacement(x.Match, x.Player) == 1);
             // Kills are summed as long so a large library cannot overflow int.
-            var kills = active.Sum(x => (long)(x.self!.Kills ?? 0));
-            var deaths = active.Sum(x => x.self!.Died ? 1 : 0);
-            var latest = matches.Where(m => m.Ended is not null).OrderByDescending(m => m.Ended).FirstOrDefault();
+            var kills = active.Sum(x => MemberKills(x.Match, x.Player));
+            var deaths = active.Sum(x => MemberDeaths(x.Match, x.Player));
+            var latest = matches.MaxBy(m => m.PlayedAt);
             var season = latest is not null ? ChestTracking.Season(latest.Branch) : null;
             var counted = ChestTracking.SeasonTotal(matches, settings.PlayerAccountId, season);
             // Item3 is the replays considered and Item2 those without usable chest data. For
             // example, 40 replays with 3 unusable gives 37 counted games.
             var countedGames = counted.Item3 - counted.Item2;
             var seasonName = latest is not null ? seasons.Name(latest.Branch) : "Current mini-season";
-            var placements = active.Select(x => x.self!.Placement).OfType<int>().ToList();
+            var placements = MemberPlacements(active).ToList();
             var overview = new ReplayOverview(account, active.Count, selfWins, kills, deaths, placements.Count == 0 ? null : placements.Average(),
                 counted.Item1, countedGames,
                 seasonName.Contains("Mini Season", StringComparison.OrdinalIgnoreCase) || latest is null ? "MINI-SEASON CHESTS" : "SEASON CHESTS",
@@ -238,23 +216,7 @@ public partial class MainWindow : Window
             await Dispatcher.Yield(DispatcherPriority.Background);
             if (closing) return;
             RefreshVisibleCollections();
-            var (imports, combos) = await Task.Run(() =>
-            {
-                // The nearest enemy is the same-branch participant with the smallest placement
-                // worse than the player's own. With own #3 and others at #4 and #7, it is #4.
-                var grouped = active.Select(x => (x.m, p: x.self!, enemy: x.m.Participants.Where(o => x.self!.Branch == o.Branch && o.Placement is { } pl && x.self!.Placement is { } mine && pl > mine).MinBy(o => o.Placement))).Where(x => x.enemy is not null).GroupBy(x => x.enemy!.Account).ToList();
-                var pairs = active.Where(x => x.self!.Placement is not null).Select(x =>
-                {
-                    var mates = x.m.Participants.Where(p => p.Branch == x.self!.Branch && p.Account != account).ToList();
-                    // The teammate shown is the first other same-branch account in
-                    // case-insensitive alphabetical order.
-                    var duos = mates.OrderBy(o => o.Account, StringComparer.OrdinalIgnoreCase).FirstOrDefault();
-                    return (x.m, self: x.self!, duo: Role(x.m, x.self) == "Duo", place: x.self!.Placement!.Value, mate: duos?.Account ?? mates.FirstOrDefault()?.Account ?? "No teammate recorded", enemy: x.m.Participants.Where(p => p.Branch == x.self!.Branch && p.Placement is { } pl && x.self!.Placement is { } mine && pl > mine).MinBy(p => p.Placement)?.Account ?? "Nobody below you");
-                }).ToList();
-                static Combo Make(string title, string own, string other, IEnumerable<(Match m, Participant p, bool duo, int place, string mate, string enemy)> rows) => new(title, own, other, rows.Count(), rows.Max(x => (long?)x.m.Started) ?? 0, rows.Count(x => x.place == 1), rows.Sum(x => x.p.Kills ?? 0), rows.Sum(x => x.p.Died ? 1 : x.m.Participants.Count - 1));
-                var history = grouped.Select(g => Make("vs " + g.Key, "games together", "games against", g.Select(x => (x.m, x.p, Role(x.m, x.p) == "Duo", x.p.Placement!.Value, x.p.Account, x.enemy!.Account)))).ToList();
-                return (db.Imports(), new Dictionary<string, List<Ranking>> { ["Most encounters"] = PeriodItems(history, x => x.games, ""), ["Most games together"] = PeriodItems(pairs, x => x.m.Started, "", x => x.m.Participants.Count(p => p.Branch == x.self.Branch), false), ["Wins together"] = PeriodItems(pairs, x => x.m.Started, "", x => x.place == 1 ? 1 : 0), ["Kills together"] = PeriodItems(pairs, x => x.m.Started, "", x => x.self.Kills ?? 0), ["Deaths together"] = PeriodItems(pairs, x => x.m.Started, "", x => x.self.Died ? 1 : x.m.Participants.Count - 1), ["Duos"] = PeriodItems(pairs, x => x.m.Started, "", x => x.duo ? 1 : 0), ["Squads"] = PeriodItems(pairs, x => x.m.Started, "", x => x.duo ? 0 : 1) });
-            });
+            var (imports, combos) = await Task.Run(() => OverviewState(overview, matches, account));
             if (closing) return;
             RankingPanels.Children.Clear();
             foreach (var category in combos)
@@ -338,12 +300,7 @@ public partial class MainWindow : Window
     private void SetReplayRows(IEnumerable<Match> library)
     {
         var selectedId = (Games.SelectedItem as GameRow)?.Match.Id;
-        var rows = library.Select(m =>
-        {
-            var self = m.Participants.FirstOrDefault(p => p.Account.Equals(settings.PlayerAccountId, StringComparison.OrdinalIgnoreCase));
-            // Map images are built only for matches marked Exact.
-            return new GameRow(m, seasons.Name(m.Branch), self is null || self.Placement is null ? "—" : $"#{self.Placement}", self is null ? "—" : $"Eliminations {self.Kills ?? 0}\nHits {self.Hits}", self is null ? "—" : Role(m, self), Items.FirstOrDefault(x => slug(x.region) == m.Region) is { } r ? r.display : m.Region, m.Participants.Count, m.Exact ? m.MapPng(mapArchive) : null, m.Exact ? m.MapPng(mapArchive, true) : null);
-        }).ToList();
+        var rows = RecentGameRows(library).ToList();
         // The flag is set only while the rows are swapped and the previous match, found by id, is
         // reselected.
         restoringGameSelection = true;

@@ -157,7 +157,7 @@ public partial class MainWindow
         Match detail;
         // The database read runs on the thread pool. The finally block balances the in-flight
         // count even when loading fails.
-        try { detail = await Task.Run(() => db.Match(gameRow.Match.Id)); }
+        try { detail = await Task.Run(() => LoadGame(gameRow)); }
         catch (Exception error) { if (!closing) SetStatus("Replay could not be loaded: " + error.Message); return; }
         finally { loadingReplays--; }
         // Drop results that arrive after closing, after a newer selection, or for a match that no
@@ -191,33 +191,13 @@ public partial class MainWindow
         LobbyChart.SetCounts(selected.Players.Count(p => !p.Bot && !p.Npc), selected.Players.Count(p => p.Bot && !p.Npc), selected.Players.Count(p => p.Npc));
         var palette = new[] { "#FFE93E", "#35E6FF", "#FF2EA6", "#39FF8A", "#9B6BFF", "#FF5D8F", "#72B8FF", "#D2C5EB", "#CCFA99" };
         // Colors cycle when there are more platforms than palette entries.
-        PlatformChart.SetSegments(selected.Players.Where(p => !p.Bot && !p.Npc).GroupBy(p => p.Platform).OrderByDescending(g => g.Count()).Select((g, i) => new ChartSegment(g.Count(), g.Key, palette[i % palette.Length], g.Key)), "HUMANS");
+        PlatformChart.SetSegments(selected.Players.Where(p => !p.Bot && !p.Npc).GroupBy(p => p.Platform).OrderByDescending(g => g.Count()).Select((g, i) => PlatformSegment(g, i, palette)), "HUMANS");
         RenderPersonalStats(selected, personal);
         var owner = selected.Players.FirstOrDefault(p => p.Owner);
-        roster = Analytics.RosterOrder(selected.Players).Select(p => new RosterEntry(p)).ToList();
+        roster = Analytics.RosterOrder(selected.Players).Select(p => CreateRosterEntry(p, owner)).ToList();
         Players.ItemsSource = roster;
         FullscreenButton.IsEnabled = true;
-        Feed.ItemsSource = selected.Eliminations.OrderBy(s => s.Time).Select(row =>
-        {
-            // A kill feed row counts only when it is a final elimination by the owner of someone
-            // other than the owner.
-            var count = Analytics.Final(row) && owner is not null && row.KillerId == owner.Id && row.VictimId != owner.Id ? 1 : 0;
-            var victim = selected.Players.FirstOrDefault(p => p.Id == row.VictimId) ?? row.Killer(selected.Players);
-            var playerKill = count > 0 && victim is not null && !victim.Bot && !victim.Npc;
-            return new
-            {
-                Text = Analytics.KillfeedText(row, selected.Players, catalog, owner?.Id),
-                Weapon = catalog.Weapon(row.WeaponPath),
-                Icon = weaponIcons.Get(row.WeaponPath, 48),
-                Count = count.ToString("N0"),
-                CountColor = Analytics.Final(row) && victim is not null && !victim.Bot && !victim.Npc ? "#35E6FF" :
-                             Analytics.Final(row) && victim is not null && victim.Bot && !victim.Npc ? "#FF2EA6" :
-                             Analytics.Final(row) && victim is not null && victim.Npc ? "#FFE93E" : "#B0A4C9",
-                CountLabel = count == 1 && victim is not null
-                    ? playerKill ? "PLAYER ELIM" : victim.Bot ? "BOT ELIM" : victim.Npc ? "NPC ELIM" : "ELIM"
-                    : count == 1 ? "ELIM" : "ELIMS"
-            };
-        }).ToList();
+        Feed.ItemsSource = selected.Eliminations.OrderBy(s => s.Time).Select(TimelineRow).ToList();
         // The timeline falls back to the latest route timestamp when Duration is 0. With no route
         // points DefaultIfEmpty yields 0, and the floor of 1 keeps a usable range. Maximum is set
         // before Value so the end value isn't clamped to the old range.
@@ -386,35 +366,35 @@ public partial class MainWindow
     {
         PersonalTiles.Children.Clear();
         var personal = match.Personal;
-        Metric("ACCURACY", match.Accuracy is { } accuracy ? $"{accuracy * 100:0.00}%" : null, "bullseye", "#35E6FF");
-        Metric("ELIMINATIONS", match.Kills, "skull-crossbones", "#39FF8A");
-        Metric("CHESTS", match.ChestsTotal, "treasure-chest", "#FFE93E");
+        PersonalMetric("ACCURACY", match.Accuracy is { } accuracy ? $"{accuracy * 100:0.00}%" : null, "bullseye", "#35E6FF");
+        PersonalMetric("ELIMINATIONS", match.Kills, "skull-crossbones", "#39FF8A");
+        PersonalMetric("CHESTS", match.ChestsTotal, "treasure-chest", "#FFE93E");
         // Children[^1] is the CHESTS tile just appended by Metric, so this depends on Metric
         // adding exactly one child.
         if (match.ChestCounts is not null) ((FrameworkElement)PersonalTiles.Children[^1]).ToolTip = ChestTracking.Describe(match.ChestCounts);
         if (match.ChestCounts is not null)
             foreach (var type in match.ChestCounts)
             {
-                Metric(type.Type.ToUpperInvariant(), type.Total, "treasure-chest", "#FFE93E");
+                PersonalMetric(type.Type.ToUpperInvariant(), type.Total, "treasure-chest", "#FFE93E");
                 ((MetricCard)PersonalTiles.Children[^1]).Detail = $"({type.Opened:N0} opened, {type.Destroyed:N0} destroyed)";
             }
         // Counts the caller already computed are reused; a theme change re-renders without them
         // and recomputes.
         var (players, bots, npcs, unknown) = eliminationCounts ?? PersonalEliminationCounts(match);
-        Metric("ELIMS · PLAYERS", players, "user", "#35E6FF");
-        Metric("ELIMS · BOTS / AI", bots, "robot", "#FF2EA6");
-        Metric("ELIMS · NPCs", npcs, "ghost", "#FFE93E");
-        Metric("ELIMS · UNCLASSIFIED", unknown, "circle-question", "#B0A4C9");
-        Metric("ASSISTS", personal?.Assists, "handshake", "#35E6FF");
-        Metric("REVIVES", personal?.Revives, "heart-pulse", "#39FF8A");
-        Metric("DAMAGE TAKEN", match.DamageTaken, "shield-halved", "#35E6FF");
-        Metric("DAMAGE TO PLAYERS", match.Damage, "gun", "#35E6FF");
-        Metric("DAMAGE TO STRUCTURES", personal?.StructureDamage, "hammer", "#35E6FF");
-        Metric("WEAPON DAMAGE", personal?.WeaponDamage, "gun", "#35E6FF");
-        Metric("OTHER DAMAGE", personal?.OtherDamage, "bomb", "#35E6FF");
-        Metric("MATERIALS GATHERED", personal?.MaterialsGathered, "tree", "#35E6FF");
-        Metric("MATERIALS USED", personal?.MaterialsUsed, "hammer", "#35E6FF");
-        Metric("DISTANCE TRAVELED", personal is null ? null : $"{personal.TraveledMeters:N0} m", "route", "#35E6FF");
+        PersonalMetric("ELIMS · PLAYERS", players, "user", "#35E6FF");
+        PersonalMetric("ELIMS · BOTS / AI", bots, "robot", "#FF2EA6");
+        PersonalMetric("ELIMS · NPCs", npcs, "ghost", "#FFE93E");
+        PersonalMetric("ELIMS · UNCLASSIFIED", unknown, "circle-question", "#B0A4C9");
+        PersonalMetric("ASSISTS", personal?.Assists, "handshake", "#35E6FF");
+        PersonalMetric("REVIVES", personal?.Revives, "heart-pulse", "#39FF8A");
+        PersonalMetric("DAMAGE TAKEN", match.DamageTaken, "shield-halved", "#35E6FF");
+        PersonalMetric("DAMAGE TO PLAYERS", match.Damage, "gun", "#35E6FF");
+        PersonalMetric("DAMAGE TO STRUCTURES", personal?.StructureDamage, "hammer", "#35E6FF");
+        PersonalMetric("WEAPON DAMAGE", personal?.WeaponDamage, "gun", "#35E6FF");
+        PersonalMetric("OTHER DAMAGE", personal?.OtherDamage, "bomb", "#35E6FF");
+        PersonalMetric("MATERIALS GATHERED", personal?.MaterialsGathered, "tree", "#35E6FF");
+        PersonalMetric("MATERIALS USED", personal?.MaterialsUsed, "hammer", "#35E6FF");
+        PersonalMetric("DISTANCE TRAVELED", personal is null ? null : $"{personal.TraveledMeters:N0} m", "route", "#35E6FF");
     }
 
     private BitmapImage? Portrait(string? path)

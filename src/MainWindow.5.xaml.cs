@@ -5,8 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 
-using FNReplayStats.Replay;
-using FortniteReplayReader.Models;
 
 namespace FNReplayStats;
 
@@ -15,6 +13,7 @@ public partial class MainWindow : Window
     // a named group of reward cards
     private sealed partial record RewardGroup
     {
+        private readonly IReadOnlyList<RewardCard> acu = Cards;
         public IReadOnlyList<RewardCard> Cards { get => acu; init => acu = value; }
     }
 

@@ -1,16 +1,12 @@
 using System.Collections.Concurrent;
 using System.IO;
 using System.Runtime.InteropServices;
-using FortniteReplayReader.Models.Fortnite;
-using FortniteReplayReader.Models.Fortnite.Events;
-using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
-using Unreal.Core.Models;
 
 namespace FNReplayStats;
 
@@ -124,9 +120,9 @@ public partial class MainWindow : Window
             return;
         }
         if (ShowStorms.IsChecked == true)
-            foreach (var storm in selected.Storms.Where(storm => storm.Time <= time))
+            foreach (var storm in StormsSoFar(selected.Storms, time))
             {
-                var center = Project(storm.Center);
+                var center = MapPoint(frame, storm.Center);
                 // Converts world radius to pixels on each axis. A radius of 5000 in a 100000-wide
                 // frame gives 35 px.
                 double px = storm.Radius / frame.Width * 700, py = storm.Radius / frame.Height * 700;
@@ -143,10 +139,10 @@ public partial class MainWindow : Window
             // Integer thinning for long routes. 12000 samples give a step of 2, which keeps 6000
             // points, and any route longer than 10000 is cut to fewer than 10000 points.
             int step = Math.Max(1, route.Count / 5000);
-            MapCanvas.Children.Add(new Polyline { Stroke = Brushes.Turquoise, StrokeThickness = 2.5, Points = new(route.Where((_, i) => i % step == 0).Select(r => Project(r.Position))) });
+            MapCanvas.Children.Add(new Polyline { Stroke = Brushes.Turquoise, StrokeThickness = 2.5, Points = new(route.Where((_, i) => i % step == 0).Select(r => MapPoint(frame, r.Position))) });
         }
-        if (player.Landing is { } landing && landing.Time <= time) Marker(landing.Position, Brushes.LimeGreen, "First grounded sample after skydiving (landing estimate)", 7);
-        if (route.Count > 0) Marker(route[^1].Position, player, Brushes.Turquoise, player.Name, 36);
+        if (player.Landing is { } landing && landing.Time <= time) AddMapDot(frame, landing.Position, Brushes.LimeGreen, "First grounded sample after skydiving (landing estimate)", 7);
+        if (route.Count > 0) AddMapPortrait(frame, route[^1].Position, player, Brushes.Turquoise, player.Name, 36);
         var owner = selected.Players.FirstOrDefault(p => p.Owner);
         foreach (var elimination in selected.Eliminations.Where(e => e.Position is not null && e.Time <= time))
         {
@@ -158,14 +154,14 @@ public partial class MainWindow : Window
             // Other players' eliminations are drawn only when Analytics.OtherHumanElimination
             // accepts them.
             if (own || Analytics.OtherHumanElimination(selected, elimination))
-                Marker(elimination.Position, victim, own ? Brushes.LimeGreen : Brushes.HotPink, $"{elimination.Killer} → {elimination.Victim} · {catalog.WeaponName(elimination)} · {elimination.Time:0}s", 26);
+                AddMapPortrait(frame, elimination.Position, victim, own ? Brushes.LimeGreen : Brushes.HotPink, $"{elimination.Killer} → {elimination.Victim} · {catalog.WeaponName(elimination)} · {elimination.Time:0}s", 26);
         }
         if (ShowBus.IsChecked == true)
             foreach (var flight in selected.BusFlights)
             {
                 // Progress through the flight. With time 30, start 20 and end 60 it is 0.25. The
                 // Max(1, …) stops a zero or negative duration from dividing by zero.
-                var overlay = BusOverlay.Create(Project(flight.Start), Project(flight.End),
+                var overlay = BusOverlay.Create(MapPoint(frame, flight.Start), MapPoint(frame, flight.End),
                     (time - flight.StartTime) / Math.Max(1, flight.EndTime - flight.StartTime), 700, 60);
                 if (overlay == null) continue;
                 MapCanvas.Children.Add(new Line { X1 = overlay.Start.X, Y1 = overlay.Start.Y, X2 = overlay.End.X, Y2 = overlay.End.Y, Stroke = Brushes.Gold, StrokeThickness = 1.5, StrokeDashArray = new() { 5, 5 } });
@@ -312,30 +308,9 @@ public partial class MainWindow : Window
         if (MembersGrid.SelectedItem is not ListMember member) return;
         MemberReplaysHeading.Text = "REPLAYS WITH " + member.Name.ToUpperInvariant();
         MemberReplaysHint.Text = "Searching your replay library…";
-        var matches = await Task.Run(() =>
-        {
-            var matches = db.Search(new() { PlayerAccountId = member.AccountId });
-            foreach (var match in matches)
-            {
-                // Participants and elimination counts are loaded per match on the background
-                // thread, not on the UI thread.
-                match.Players = db.Participants(match.Id);
-                match.EliminationCount = db.Eliminations(match.Id).Count;
-            }
-            return matches;
-        });
+        var matches = await MemberReplaysAsync(member);
         if (closing || request != memberRequest) return;
-        MemberReplaysGrid.ItemsSource = matches.Select(match =>
-        {
-            // Account IDs are compared case-insensitively. A member missing from the roster shows
-            // "-" as the skin.
-            var player = (match.Players ?? []).FirstOrDefault(p => string.Equals(p.EpicId, member.AccountId, StringComparison.OrdinalIgnoreCase));
-            return new MemberReplay(
-                match,
-                player?.Owner == true ? "Main follow" : "Roster member",
-                player?.OutOfPlay == true ? "Yes" : "No",
-                player == null ? "-" : catalog.Skin(player.Character));
-        }).ToList();
+        MemberReplaysGrid.ItemsSource = matches;
         MemberReplaysHint.Text = matches.Count == 0
             ? "No stored replays contain this Epic account ID yet."
             : $"{matches.Count} replays · select a replay to open the match";
@@ -344,6 +319,52 @@ public partial class MainWindow : Window
     void MemberReplaySelected(object sender, SelectionChangedEventArgs e)
     {
         if (MemberReplaysGrid.SelectedItem is MemberReplay item) OpenImportedMatch(item.Match.Id);
+    }
+
+    /// <summary>Offers the lists, and a new one, for the selected roster player.</summary>
+    async void AddToListClick(object sender, RoutedEventArgs e)
+    {
+        if (Players.SelectedItem is not RosterEntry row) return;
+        var menu = new ContextMenu { PlacementTarget = AddToListButton };
+        var create = new MenuItem { Header = "New list…" };
+        create.Click += (_, _) => AddToNewList(row);
+        menu.Items.Add(create);
+        foreach (var list in await Task.Run(db.PlayerLists))
+        {
+            var item = new MenuItem { Header = list.Name };
+            item.Click += (_, _) => AddToList(row, list);
+            menu.Items.Add(item);
+        }
+        AddToListButton.ContextMenu = menu;
+        menu.IsOpen = true;
+    }
+
+    async void ListNotifyChanged(object sender, RoutedEventArgs e)
+    {
+        // Changes made while a list's details load are not the user's.
+        if (loadingListDetails || ListsGrid.SelectedItem is not PlayerList list) return;
+        db.SetPlayerListNotifications(list.Id, ListNotifyCheck.IsChecked == true);
+        await RefreshPlayerLists();
+    }
+
+    async void DeleteListClick(object sender, RoutedEventArgs e)
+    {
+        if (ListsGrid.SelectedItem is not PlayerList list ||
+            MessageBox.Show(this, $"Delete the list {list.Name} and its members?", "Delete list", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
+        db.DeletePlayerList(list.Id);
+        await RefreshPlayerLists();
+    }
+
+    async void RemoveMemberClick(object sender, RoutedEventArgs e)
+    {
+        if (ListsGrid.SelectedItem is not PlayerList list || MembersGrid.SelectedItem is not ListMember member) return;
+        db.RemoveListMember(list.Id, member.AccountId);
+        await RefreshPlayerLists();
+    }
+
+    async void NewListClick(object sender, RoutedEventArgs e)
+    {
+        if (CreateListDialog() is long id) await RefreshPlayerLists(id);
     }
 
 }

@@ -6,7 +6,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Effects;
-using FortniteReplayReader;
 using System.IO.Compression;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -87,8 +86,8 @@ public partial class MainWindow : Window
         var extracted = match.ExtractedSprites;
         return extracted?.Select(storedSprite =>
         {
-            var traction = catalog.Find(storedSprite.CosmeticType, storedSprite.ItemId)?.Name;
-            return new SpriteCard(storedSprite, traction);
+            var item = catalog.Find("weapon", storedSprite.ItemId) ?? catalog.Find("weapon", storedSprite.ItemId + "_Variant_A");
+            return new SpriteCard(item?.Name ?? storedSprite.ItemId, Portrait(item?.Image)!, storedSprite.Mastered, storedSprite.ViaVictoryRoyale);
         }).ToArray();
     }
 
@@ -205,31 +204,7 @@ public partial class MainWindow : Window
         var extracted = seasonal.Where(m => !ambiguous && m.Focus(account)?.Owner == true)
             .SelectMany(m => m.ExtractedSprites ?? []).GroupBy(s => SpriteCollection.CollectionId(s.ItemId), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.Any(s => s.Mastered), StringComparer.OrdinalIgnoreCase);
-        collectionRows = [.. SpriteCollection.TreasureHunters.Select(definition =>
-        {
-            CollectionSprite MakeCard(string stageId, string itemId)
-            {
-                var card = db.SpriteCollectionCard(stageId, account);
-                var artifactFound = extracted.TryGetValue(itemId, out var masteredArtifact);
-                // Mastery can come from the stored card, an extracted sprite, or a confirmed
-                // entry. Being mastered or extracted also marks the sprite as owned.
-                var mastered = card?.Mastered == true || masteredArtifact ||
-                    confirmed.Contains($"{account}|{itemId}");
-                return new(definition, stageId, itemId, catalog.Find("outfit", itemId)?.Name ?? itemId,
-                    outfitImages?.Portrait(itemId), mastered,
-                    card?.Owned == true || mastered || artifactFound, card?.Uses ?? 0, null);
-            }
-            var baseCard = MakeCard(definition.BaseStage, definition.BaseItemId);
-            // Refresh stages are positional: the first is Fortune, the second Cursed, the third
-            // Liquid Gold. A missing stage leaves that slot null.
-            var refresh = definition.Refreshes.FirstOrDefault();
-            return new CollectionRow(definition,
-                baseCard, refresh == default ? null : MakeCard(refresh.StageId, refresh.ItemId),
-                definition.Refreshes.Skip(1).FirstOrDefault() is { StageId: not null } cursed
-                    ? MakeCard(cursed.StageId, cursed.ItemId) : null,
-                definition.Refreshes.Skip(2).FirstOrDefault() is { StageId: not null } liquid
-                    ? MakeCard(liquid.StageId, liquid.ItemId) : null);
-        })];
+        collectionRows = [.. SpriteCollection.TreasureHunters.Select(s => CollectionRowFor(s, extracted, confirmed))];
         // Null slots are dropped, so the totals count only the stages a definition actually has.
         var cards = collectionRows.SelectMany(row => new[] { row.Base, row.Fortune, row.Cursed, row.LiquidGold }).OfType<CollectionSprite>().ToArray();
         SpriteCollectionProgress.Text = ambiguous
@@ -257,4 +232,10 @@ public partial class MainWindow : Window
         SpriteCollectionRows.ItemsSource = rows;
         EmptySpriteCollection.Visibility = rows.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
     }
+
+    /// <summary>An owned Sprite shows while Owned is ticked, a missing one while Missing is; one
+    /// not yet mastered also needs Not mastered.</summary>
+    private CollectionSprite? Filter(CollectionSprite? sprite) =>
+        sprite is not null && (sprite.Owned ? OwnedSpritesFilter.IsChecked == true : MissingSpritesFilter.IsChecked == true)
+            && (sprite.Mastered || NotMasteredSpritesFilter.IsChecked == true) ? sprite : null;
 }

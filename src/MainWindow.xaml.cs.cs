@@ -61,8 +61,8 @@ public partial class MainWindow : Window {
             selected, settings.PlayerAccountId, time);
         if (owningParticipant is null)
             InventoryStatus.Text = "Player not identified · check your Epic account ID in Settings.";
-        else if (!selected.Inventory.Any(f => f.AccountId == settings.PlayerAccountId)
-              && !selected.ItemTransfers.Any(t => t.AccountId == settings.PlayerAccountId))
+        else if (!FramesOf(selected.Inventory, owningParticipant).Any()
+              && !TransfersOf(selected.ItemTransfers, owningParticipant).Any())
             InventoryStatus.Text = "No inventory observations recorded for your player.";
         else if (frame is null && transfers.Count == 0) InventoryStatus.Text = "No inventory observations yet at this replay time.";
         if (frame?.Evidence != null) {
@@ -74,7 +74,7 @@ public partial class MainWindow : Window {
                     + catalog.Name("weapon", active.ItemId);
         }
         foreach (var slot in slots)
-            RenderInventorySlot(slot, catalog.Name("weapon", slot.ItemId));
+            AddInventoryCard(slot);
     }
     void RosterSelected(object sender, SelectionChangedEventArgs e) {
         if (Players.SelectedItem is RosterEntry entry) {
