@@ -6,7 +6,7 @@ using Unreal.Core.Models;
 namespace FNReplayStats;
 
 // Export groups that TelemetryReplayReader aliases under the project's own names. Each holds only
-// the fields the reader uses, mapped to their wire names where those differ.
+// the fields the reader uses; a field whose wire name the reader gives differently is mapped to it.
 
 /// <summary>The relic chest of an extraction site and the item deposited into it.</summary>
 public sealed class SpriteExtractionChest : INetFieldExportGroup
@@ -20,7 +20,7 @@ public sealed class SpriteBackpack : INetFieldExportGroup
 {
     public uint? Pawn { get; set; }
     public ItemDefinition? Definition { get; set; }
-    [NetFieldExport("bMaxLevel")] public bool? MaxLevel { get; set; }
+    public bool? MaxLevel { get; set; }
 }
 
 /// <summary>The search state of a searchable container.</summary>
@@ -28,7 +28,7 @@ public sealed class ChestSearch : INetFieldExportGroup
 {
     [NetFieldExport("bAlreadySearched")] public bool? AlreadySearched { get; set; }
     public uint? SearchingPawn { get; set; }
-    [NetFieldExport("bDestroyed")] public bool? Destroyed { get; set; }
+    public bool? Destroyed { get; set; }
     public FVector? Location { get; set; }
     public int? LootTier { get; set; }
 }
@@ -37,7 +37,7 @@ public sealed class ChestSearch : INetFieldExportGroup
 public sealed class TreasureChestPrize : INetFieldExportGroup
 {
     public uint? OpeningPawn { get; set; }
-    [NetFieldExport("bSuccess")] public bool? Success { get; set; }
+    public bool? Success { get; set; }
     public TreasurePrizeId? PrizeId { get; set; }
 }
 

@@ -1,7 +1,5 @@
 using System.IO;
 using System.Diagnostics;
-using FortniteReplayReader;
-using FortniteReplayReader.Models;
 using Unreal.Core.Models;
 
 namespace FNReplayStats;
