@@ -364,6 +364,7 @@ public partial class MainWindow : Window
 
     async void NewListClick(object sender, RoutedEventArgs e)
     {
+        if (!ready) return;
         if (CreateListDialog() is long id) await RefreshPlayerLists(id);
     }
 

@@ -40,7 +40,7 @@ public partial class MainWindow : Window {
             return;
         }
         TransferCards.Children.Clear();
-        var transfers = selected.ItemTransfers.Where(transfer => transfer.Time <= time)
+        var transfers = TransfersSoFar(selected.ItemTransfers, owningParticipant, time)
             .TakeLast(5).Reverse().ToList();
         TransferStatus.Text = transfers.Count == 0 ? "No confirmed pickup/drop events recorded by this time."
             : "Confirmed world-item events · may be incomplete";
@@ -51,7 +51,7 @@ public partial class MainWindow : Window {
                 Margin = new Thickness(0, 7, 0, 0), ToolTip = $"{transfer.Action} · {catalog.Name("weapon", transfer.ItemId)}\n{transfer.ItemId}"
             });
         }
-        var frame = selected.Inventory.LastOrDefault(f => f.Time <= time);
+        var frame = FramesSoFar(selected.Inventory, owningParticipant, time).LastOrDefault();
         InventoryCards.Children.Clear();
         // A frame with no Evidence was recorded directly. The checks below take precedence over
         // this text.
