@@ -267,8 +267,9 @@ public sealed class ChestLedger
                 (source.Loot.Time, hit.Pawn, source.Type!, "Destroyed", "Chest-linked loot beside a fatal hit, followed by a destroyed chest channel"));
         }
     }
-    private static double DistanceSquared(Position? a, Position? b) =>
-        (a!.X - b!.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y) + (a.Z - b.Z) * (a.Z - b.Z);
+    // A hit or loot without a location is never within the measured geometry.
+    private static double DistanceSquared(Position? a, Position? b) => a is null || b is null ? double.PositiveInfinity :
+        (a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y) + (a.Z - b.Z) * (a.Z - b.Z);
 
     /// <summary>
     /// Events whose actor maps to no player are dropped. The rest are returned in time order.

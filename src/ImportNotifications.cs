@@ -8,7 +8,7 @@ public sealed class ImportNotifications : IDisposable
     public event Action<string>? Failed;
     readonly Action<string> openMatch; readonly Icon icon; NotifyIcon? tray;
     readonly System.Windows.Threading.DispatcherTimer timer = new() { Interval = TimeSpan.FromSeconds(3) };
-    readonly Dictionary<string, Notice> pending = new(); string lastId = "";
+    readonly OrderedDictionary<string, Notice> pending = new(); string lastId = "";
     public ImportNotifications(Action<string> open)
     {
         openMatch = open;
@@ -24,7 +24,8 @@ public sealed class ImportNotifications : IDisposable
         var encountersByList = pending.TryGetValue(match.Id, out var existing)
             ? existing.Encounters.Concat(encounters).DistinctBy(h => h.ListId).ToList()
             : encounters;
-        pending[match.Id] = new(match, normal, encountersByList);
+        // A repeat import moves to the end, so it is the latest one at flush.
+        pending.Remove(match.Id); pending[match.Id] = new(match, normal, encountersByList);
         // Restarting the timer on each import delays the flush until 3 seconds after the last
         // import.
         timer.Stop(); timer.Start(); // group a burst of imports into one alert

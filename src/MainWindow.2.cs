@@ -224,8 +224,8 @@ public partial class MainWindow : Window
         // first matching player wins.
         Participant? player = match.Players.FirstOrDefault(p => PlayerIdentity.Normalize(p.AccountId) == member.AccountId);
         // Unlike MemberPlacement, the owner's row prefers the match's placement over the player's
-        // own. A missing player or placement shows "—".
-        int? placement = player?.Owner == true ? match.Placement : player?.Placement;
+        // own. A missing player, or no placement at all, shows "—".
+        int? placement = player?.Owner == true ? match.Placement ?? player.Placement : player?.Placement;
         uint? kills = player?.Kills ?? (player?.Owner == true ? match.Kills : null);
         return new MemberReplay(
             match,

@@ -78,7 +78,7 @@ public sealed class ReplayParser
 
         // Mark the recorder in the player list.
         if (reader.RecorderPlayerId is { } recorderId)
-            foreach (var player in r.PlayerData)
+            foreach (var player in r.PlayerData ?? [])
                 player.IsReplayOwner = player.Id == recorderId;
         var clock = new ReplayClock(reader.ClockSamples);
 
@@ -146,7 +146,7 @@ public sealed class ReplayParser
             Mode = r.GameData.CurrentPlaylist ?? "Unknown",
             Branch = r.Header.Branch ?? "",
             Duration = r.Info.LengthInMs / 1000.0,
-            Placement = (int?)r.TeamStats?.Position,
+            Placement = r.TeamStats?.Position is { } position and > 0 ? (int)position : null,
             Kills = r.Stats?.Eliminations,
             Damage = r.Stats?.DamageToPlayers,
             DamageTaken = r.Stats?.DamageTaken,
@@ -221,7 +221,7 @@ public sealed class ReplayParser
                 continue;
             // When neither account resolves to a player, the event is only kept if the kill-feed
             // produced nothing.
-            if (victim is null && killer is null && match.Eliminations.Count > 0) continue;
+            if (victim is null && killer is null && r.KillFeed.Count > 0) continue;
             var time = e.Info.StartTime / 1000.0;
             match.Eliminations.Add(new Elimination(victim?.Id,
                 victim?.Name ?? e.Eliminated ?? "Unknown", killer?.Id,

@@ -126,11 +126,12 @@ public static class SeasonThemes
         if (theme.BackgroundOverlay is { } overlay)
         {
             var group = new DrawingGroup();
-            // Both layers use a unit rectangle, and Stretch.Fill scales the group to the target
-            // area.
-            group.Children.Add(new GeometryDrawing(wallpaper, null, new RectangleGeometry(new(0, 0, 1, 1))));
-            group.Children.Add(new GeometryDrawing(new SolidColorBrush((Color)ColorConverter.ConvertFromString(overlay)), null, new RectangleGeometry(new(0, 0, 1, 1))));
-            wallpaper = new DrawingBrush(group){ Stretch = Stretch.Fill };
+            // Both layers use the image's rectangle (a unit one for a plain color), and
+            // Stretch.UniformToFill scales the group to the target area as the image alone would be.
+            var area = wallpaper is ImageBrush { ImageSource: { } source } ? new Rect(0, 0, source.Width, source.Height) : new Rect(0, 0, 1, 1);
+            group.Children.Add(new GeometryDrawing(wallpaper, null, new RectangleGeometry(area)));
+            group.Children.Add(new GeometryDrawing(new SolidColorBrush((Color)ColorConverter.ConvertFromString(overlay)), null, new RectangleGeometry(area)));
+            wallpaper = new DrawingBrush(group){ Stretch = Stretch.UniformToFill };
         }
         app["ThemeBackground"] = wallpaper;
         // Dark themes get a zero-opacity effect, so the resource always exists but draws nothing.

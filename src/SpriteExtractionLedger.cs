@@ -87,12 +87,13 @@ internal sealed class SpriteExtractionLedger
             var held = heldStarts.Where(c => deposit.Time - c.Time is >= 0.4 and <= 1.2
                 && !usedHeldStarts.Contains(c) && SameItem(item, equippedItem(c.Pawn, c.Time))
                 && (d.Length == 0 || d.Contains(c.Pawn))).OrderByDescending(c => c.Time).ToArray();
-            // Attribution counts only when every matching held start belongs to one pawn. The
-            // latest start is consumed so no other opening can claim it.
+            // Attribution counts only when every matching held start belongs to one pawn, which
+            // then stands alone among the cued pawns. The latest start is consumed so no other
+            // opening can claim it.
             if (held.Length > 0 && held.All(c => c.Pawn == held[0].Pawn))
             {
                 usedHeldStarts.Add(held[0]);
-                if (d.Length == 0) d = [held[0].Pawn];
+                d = [held[0].Pawn];
             }
             // Fallback: pawns cued for any withdrawal from the same chest within 1.2s that hold
             // this item at this deposit's time.

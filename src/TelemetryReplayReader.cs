@@ -36,7 +36,7 @@ public sealed class TelemetryReplayReader : ReplayReader
     private readonly Dictionary<long, Dictionary<int, CarriedItem>> items=[];
     private readonly List<(double Time,long Id,List<CarriedItem>Items)> frames=[];
     public string ExportDiagnostics{get;private set;}="";
-    public List<(double Replay,double Match)> ClockSamples{get;}=[];
+    public List<(double World,double Replay)> ClockSamples{get;}=[];
     public List<string> SpriteDiagnostics{get;}=[];
     public List<string> ItemDiagnostics{get;}=[];
     public List<string> VitalDiagnostics{get;}=[];

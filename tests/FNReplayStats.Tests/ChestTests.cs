@@ -63,6 +63,7 @@ public class ChestTests
         ledger.Observe(1, "Normal chest", 0.5, searched: false, pawn: null, destroyed: false);
         ledger.ContainerLoot(1, 10, Spot);
         for (uint pawn = 7; pawn < 7 + hits; pawn++) ledger.RecordFatalHit(pawn, 1, 10.05, new(150, 200, 0));
+        ledger.RecordFatalHit(20, 1, 10.05, null);
         ledger.ActorDestroyed(1, 12);
         ledger.ResolveDestructions();
 

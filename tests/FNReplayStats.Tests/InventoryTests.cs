@@ -43,11 +43,13 @@ public class InventoryTests
         ledger.ObserveCue(9.7, 5);
         ledger.ObserveDeposit(100, 10, 200, "ESD_ParrotSprite");
         List<ExtractedSprite> For(int player) => ledger.ForPlayer(player, pawn => pawn == 5 ? 1 : pawn == 6 ? 2 : null,
-            (_, _, _) => 0, (_, _) => null, (_, _) => false, (_, _) => false, null);
+            (_, _, _) => 0, (pawn, _) => pawn == 5 ? "ESD_ParrotSprite" : null, (_, _) => false, (_, _) => false, null);
 
         Assert.Equal([new ExtractedSprite("ESD_ParrotSprite", false)], For(1));
         Assert.Empty(For(2));
         ledger.ObserveCue(9.75, 6);
         Assert.Empty(For(1));
+        ledger.ObserveHeldStart(9.2, 5);
+        Assert.Equal([new ExtractedSprite("ESD_ParrotSprite", false)], For(1));
     }
 }

@@ -109,6 +109,29 @@ public class ReplayTests
     }
 
     [Fact]
+    public void AZeroTeamPositionLeavesTheMatchPlacementUnknown()
+    {
+        var match = Parse(replay => replay["TeamStats"]!["Position"] = 0);
+        Assert.Null(match.Placement);
+        Assert.Equal(4, match.Players[0].Placement);
+    }
+
+    [Fact]
+    public void WithAnEmptyKillFeedEveryUnresolvedEventEliminationIsKept()
+    {
+        var match = Parse(replay =>
+        {
+            replay["KillFeed"] = new JsonArray();
+            foreach (var e in replay["Eliminations"]!.AsArray()) { e!["Eliminated"] = "unknown-victim"; e["Eliminator"] = "unknown-killer"; }
+        });
+        Assert.Equal(2, match.Eliminations.Count);
+    }
+
+    [Fact]
+    public void AReplayWithoutAPlayerListIsInvalidData() =>
+        Assert.Throws<InvalidDataException>(() => Parse(replay => replay["PlayerData"] = null));
+
+    [Fact]
     public void HealthSetsAreReadOnlyUnderTheKnownBranch()
     {
         var match = Parse(replay => replay["Header"]!["Branch"] = "++Fortnite+Release-42.00-CL-1");
