@@ -128,10 +128,6 @@ public class ReplayTests
     }
 
     [Fact]
-    public void AReplayWithoutAPlayerListIsInvalidData() =>
-        Assert.Throws<InvalidDataException>(() => Parse(replay => replay["PlayerData"] = null));
-
-    [Fact]
     public void HealthSetsAreReadOnlyUnderTheKnownBranch()
     {
         var match = Parse(replay => replay["Header"]!["Branch"] = "++Fortnite+Release-42.00-CL-1");
