@@ -46,7 +46,7 @@ public static class ChestTracking
         return ReplayVersion.Parse(branch)?.Split('.')[0];
     }
 
-    public static (long Chests, int AccountBrMatches, int ScannedMatches) SeasonTotal(IEnumerable<Match> matches, string? account, string season)
+    public static (long Chests, int MissingChestData, int AccountBrMatches) SeasonTotal(IEnumerable<Match> matches, string? account, string season)
     {
         var seasonMatches = matches
             .Where(m => season != null && Season(m.Branch) == season && IsBattleRoyale(m.Mode) && m.Focus(account)?.Owner == true)

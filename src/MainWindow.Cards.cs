@@ -13,8 +13,8 @@ public partial class MainWindow : Window
     // a named group of reward cards
     private sealed partial record RewardGroup
     {
-        private readonly IReadOnlyList<RewardCard> acu = Cards;
-        public IReadOnlyList<RewardCard> Cards { get => acu; init => acu = value; }
+        private readonly IReadOnlyList<RewardCard> cards = Cards;
+        public IReadOnlyList<RewardCard> Cards { get => cards; init => cards = value; }
     }
 
     // one sprite as earned in a match, optionally mastered or won through a Victory Royale

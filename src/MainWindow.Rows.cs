@@ -42,7 +42,7 @@ public partial class MainWindow
 	}
 
 	(Match,Participant?) Tracked(Match m)=>(m,m.Focus(settings.PlayerAccountId));
-	bool IsLegoKeyTrackMatch(Match m) => ChestTracking.IsBattleRoyale(m.Mode) && m.Focus(settings.PlayerAccountId)?.Owner == true && ChestTracking.Season(m.Branch) is not null;
+	bool IsChestTrackedMatch(Match m) => ChestTracking.IsBattleRoyale(m.Mode) && m.Focus(settings.PlayerAccountId)?.Owner == true && ChestTracking.Season(m.Branch) is not null;
 	/// <summary>
 	/// The index must be at most Children.Count. When it equals the count, a new card is appended.
 	/// A lower index updates the existing MetricCard in place.
@@ -69,7 +69,7 @@ public partial class MainWindow
 	{
 		get
 		{
-			static Color C(string value)=>(Color)ColorConverter.ConvertFromString(value);
+			static Color ToColor(string value)=>(Color)ColorConverter.ConvertFromString(value);
 			var (start,middle,end)=Placement switch
 			{
 				"1"=>("#A97115","#FFE6A0","#C49334"),
@@ -79,7 +79,7 @@ public partial class MainWindow
 			};
 			// An empty start marks a placement outside the podium, which gets a flat theme brush.
 			if(start.Length==0)return SeasonThemes.Brush("#162E4F58");
-			var stops=new GradientStopCollection{new GradientStop(C(start),0),new GradientStop(C(middle),0.5),new GradientStop(C(end),1)};
+			var stops=new GradientStopCollection{new GradientStop(ToColor(start),0),new GradientStop(ToColor(middle),0.5),new GradientStop(ToColor(end),1)};
 			return new LinearGradientBrush(stops,new Point(0,0),new Point(1,1));
 		}
 	}

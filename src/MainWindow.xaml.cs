@@ -197,15 +197,14 @@ public partial class MainWindow : Window
             var latest = matches.MaxBy(m => m.PlayedAt);
             var season = latest is not null ? ChestTracking.Season(latest.Branch) : null;
             var counted = ChestTracking.SeasonTotal(matches, settings.PlayerAccountId, season);
-            // Item3 is the replays considered and Item2 those without usable chest data. For
-            // example, 40 replays with 3 unusable gives 37 counted games.
-            var countedGames = counted.Item3 - counted.Item2;
+            // For example, 40 replays with 3 unusable gives 37 counted games.
+            var countedGames = counted.AccountBrMatches - counted.MissingChestData;
             var seasonName = latest is not null ? seasons.Name(latest.Branch) : "Current mini-season";
             var placements = MemberPlacements(active).ToList();
             var overview = new ReplayOverview(account, active.Count, selfWins, kills, deaths, placements.Count == 0 ? null : placements.Average(),
-                counted.Item1, countedGames,
+                counted.Chests, countedGames,
                 seasonName.Contains("Mini Season", StringComparison.OrdinalIgnoreCase) || latest is null ? "MINI-SEASON CHESTS" : "SEASON CHESTS",
-                $"{seasonName} · Battle Royale + Zero Build · replay owner only · {countedGames}/{counted.Item3} replays counted.\n" + ChestTracking.Describe(ChestTracking.SeasonCounts(matches, account!, season)) + (counted.Item2 > 0 ? $" {counted.Item2} replays need rescanning or have unavailable chest data." : ""));
+                $"{seasonName} · Battle Royale + Zero Build · replay owner only · {countedGames}/{counted.AccountBrMatches} replays counted.\n" + ChestTracking.Describe(ChestTracking.SeasonCounts(matches, account!, season)) + (counted.MissingChestData > 0 ? $" {counted.MissingChestData} replays need rescanning or have unavailable chest data." : ""));
             ShowOverview(overview);
             EmptyGames.Visibility = matches.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
             Scope.Text = matches.Count == 0 ? "Your replay library is ready. Finish a match to start building your stats." : $"{matches.Count} stored matches · {active.Count} with the selected player · based on recorded match data.";
@@ -216,10 +215,10 @@ public partial class MainWindow : Window
             await Dispatcher.Yield(DispatcherPriority.Background);
             if (closing) return;
             RefreshVisibleCollections();
-            var (imports, combos) = await Task.Run(() => OverviewState(overview, matches, account));
+            var (imports, rankings) = await Task.Run(() => OverviewState(overview, matches, account));
             if (closing) return;
             RankingPanels.Children.Clear();
-            foreach (var category in combos)
+            foreach (var category in rankings)
             {
                 var panel = new StackPanel { MinHeight = 115 };
                 panel.Children.Add(new TextBlock { Text = category.Key.ToUpperInvariant(), FontFamily = (FontFamily)FindResource("DisplayFont"), FontWeight = FontWeights.Bold, FontSize = 18, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 15) });
@@ -227,8 +226,8 @@ public partial class MainWindow : Window
                 else foreach (var item in category.Value.Take(5))
                 {
                     var row = new DockPanel { Margin = new Thickness(0, 4, 0, 8) };
-                    var c = new TextBlock { Text = item.Count.ToString(), Foreground = ColorBrush("#35E6FF"), FontWeight = FontWeights.Bold, Margin = new Thickness(12, 0, 0, 0) };
-                    DockPanel.SetDock(c, Dock.Right); row.Children.Add(c);
+                    var count = new TextBlock { Text = item.Count.ToString(), Foreground = ColorBrush("#35E6FF"), FontWeight = FontWeights.Bold, Margin = new Thickness(12, 0, 0, 0) };
+                    DockPanel.SetDock(count, Dock.Right); row.Children.Add(count);
                     // Only the text before " [" is displayed; the full label stays in the tooltip.
                     var labelText = item.Label.Split(" [")[0];
                     row.Children.Add(new TextBlock { Text = labelText, ToolTip = item.Label, TextTrimming = TextTrimming.CharacterEllipsis, Foreground = ColorBrush("#D2C5EB"), FontSize = 12, Margin = new Thickness(0) });

@@ -118,7 +118,7 @@ public sealed class Catalog {
         Lookup? byCause = Find("weapon", e.Cause);
         if (byCause is not null) return byCause.Name.Trim();
         string code = e.Cause.Split('.').Last();
-        if (weaponCodes.TryGetValue(code, out Lookup? catalog)) return catalog.Name.Trim();
+        if (weaponCodes.TryGetValue(code, out Lookup? coded)) return coded.Name.Trim();
         // "Cause 12" parses to 12 when CauseCode is null.
         int? number = e.CauseCode ?? (e.Cause.StartsWith("Cause ") && int.TryParse(e.Cause[6..], out int n) ? n : null);
         // Event weapon codes use a different table, so the same number differs: 1 here is "Ranged

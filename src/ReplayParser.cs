@@ -120,7 +120,7 @@ public sealed class ReplayParser
                         clock.FromWorld(l.ReplicatedWorldTimeSecondsDouble ?? l.ReplicatedWorldTimeSeconds ?? 0f),
                         Pos(l.ReplicatedMovement!.Value.Location!),
                         (l.bIsSkydiving ?? false) || (l.bIsParachuteOpen ?? false)))
-                    .OrderBy(localTime => localTime.Time)
+                    .OrderBy(point => point.Time)
                     .ToList(),
                     p.DeathLocation is { } deathLocation ? Pos(deathLocation) : null);
                 // An NPC is either a known NPC pawn or a bot with a custom name override. The pawn

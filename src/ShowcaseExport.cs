@@ -167,9 +167,9 @@ internal static class ShowcaseExport
             await window.Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
             // Single requires exactly one other open window, which is the fullscreen explorer. Any
             // extra window makes this throw.
-            var fs = Application.Current.Windows.Cast<Window>().Single(w => w != window);
-            Shot(fs.Content as FrameworkElement, "03-match-explorer.png");
-            fs.Close();
+            var explorer = Application.Current.Windows.Cast<Window>().Single(w => w != window);
+            Shot(explorer.Content as FrameworkElement, "03-match-explorer.png");
+            explorer.Close();
             ((Button)window.FindName("NavSettings")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             // The settings view is captured taller. Height goes back to 1040 after the
             // player-lists shot.
@@ -204,9 +204,9 @@ internal static class ShowcaseExport
             await Task.Delay(500);
             ((Button)window.FindName("FullscreenButton")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await Task.Delay(400);
-            var fs2 = Application.Current.Windows.Cast<Window>().Single(w => w != window);
-            Shot(fs2.Content as FrameworkElement, "09-explorer-dark.png");
-            fs2.Close();
+            var darkExplorer = Application.Current.Windows.Cast<Window>().Single(w => w != window);
+            Shot(darkExplorer.Content as FrameworkElement, "09-explorer-dark.png");
+            darkExplorer.Close();
         }
         catch (Exception ex)
         {

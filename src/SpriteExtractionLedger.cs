@@ -79,29 +79,29 @@ internal sealed class SpriteExtractionLedger
         foreach (var (deposit, directPawns) in direct)
         {
             var item = deposit.Item!;
-            var d = directPawns;
+            var pawns = directPawns;
             // Consecutive lids are too close for a backpack's 0.12s tick to
             // separate them; the held state is not. One opening changes one
             // pawn's held weapon once, so no second opening can owe the same
             // transition.
             var held = heldStarts.Where(c => deposit.Time - c.Time is >= 0.4 and <= 1.2
                 && !usedHeldStarts.Contains(c) && SameItem(item, equippedItem(c.Pawn, c.Time))
-                && (d.Length == 0 || d.Contains(c.Pawn))).OrderByDescending(c => c.Time).ToArray();
+                && (pawns.Length == 0 || pawns.Contains(c.Pawn))).OrderByDescending(c => c.Time).ToArray();
             // Attribution counts only when every matching held start belongs to one pawn, which
             // then stands alone among the cued pawns. The latest start is consumed so no other
             // opening can claim it.
             if (held.Length > 0 && held.All(c => c.Pawn == held[0].Pawn))
             {
                 usedHeldStarts.Add(held[0]);
-                d = [held[0].Pawn];
+                pawns = [held[0].Pawn];
             }
             // Fallback: pawns cued for any withdrawal from the same chest within 1.2s that hold
             // this item at this deposit's time.
-            if (d.Length == 0) d = [.. direct.Where(a => a.Deposit.Chest == deposit.Chest && Math.Abs(a.Deposit.Time - deposit.Time) <= 1.2)
+            if (pawns.Length == 0) pawns = [.. direct.Where(a => a.Deposit.Chest == deposit.Chest && Math.Abs(a.Deposit.Time - deposit.Time) <= 1.2)
                 .SelectMany(a => a.Pawns).Distinct().Where(pawn => heldCount(pawn, item, deposit.Time) > 0)];
             // Skipped unless exactly one pawn remains.
-            if (d.Length != 1 || playerFor(d[0]) != playerId) continue;
-            var pawn = d[0];
+            if (pawns.Length != 1 || playerFor(pawns[0]) != playerId) continue;
+            var pawn = pawns[0];
             var candidates = backpacks.Select(pair => (Key: pair.Key, Backpack: pair.Value.LastOrDefault(b => b.Time <= deposit.Time)))
                 .Where(b => b.Backpack?.Pawn == pawn && SameItem(item, b.Backpack.Item))
                 .ToArray();

@@ -342,8 +342,8 @@ public sealed class TelemetryReplayReader : ReplayReader
            && closingItem.Item is string closingId
            && !closingId.StartsWith("ESD_"))
             removals.Add((time,removalOwner,weaponActor,closingId,"Item actor explicitly destroyed · reason for removal not inferred"));
-        if(CaptureDiagnostics && actors.TryGetValue(channel,out uint weaponId) && weapons.TryGetValue(weaponId,out var appleItem) && (appleItem.Item?.Contains("Apple_X")??false))
-            ItemDiagnostics.Add($"{time:0.000}s APPLE CLOSE actor={weaponId} player={PlayerFor(appleItem.Owner)} reason={closeReasons.GetValueOrDefault(channel)}");
+        if(CaptureDiagnostics && actors.TryGetValue(channel,out uint appleActor) && weapons.TryGetValue(appleActor,out var appleItem) && (appleItem.Item?.Contains("Apple_X")??false))
+            ItemDiagnostics.Add($"{time:0.000}s APPLE CLOSE actor={appleActor} player={PlayerFor(appleItem.Owner)} reason={closeReasons.GetValueOrDefault(channel)}");
         if(actors.TryGetValue(channel,out uint closed))
         {
             // A null owner releases any Sprite this actor held, so a closed actor never stays in a
@@ -378,10 +378,10 @@ public sealed class TelemetryReplayReader : ReplayReader
             RecordHealthSet(channel,health);
         if(export is FortPlayerState player && actors.TryGetValue(channel,out uint playerActor))
             RecordVitals(playerActor,player.CurrentHealth,player.MaxHealth,player.CurrentShield,player.MaxShield,player.CurrentOvershield,player.MaxOvershield);
-        if(CaptureDiagnostics && export is FortPlayerState p2 && (p2.CurrentHealth is not null || p2.CurrentOvershield is not null))
-            VitalDiagnostics.Add($"{time:0.000}s DIRECT state={actors.GetValueOrDefault(channel)} health={p2.CurrentHealth} shield={p2.CurrentShield} overshield={p2.CurrentOvershield}");
-        if(CaptureDiagnostics && export is HealthSet hs && VitalDiagnostics.Count<300)
-            VitalDiagnostics.Add($"{time:0.000}s actor={actors.GetValueOrDefault(channel)} player={PlayerFor(actors.GetValueOrDefault(channel))} {JsonSerializer.Serialize(hs)}");
+        if(CaptureDiagnostics && export is FortPlayerState direct && (direct.CurrentHealth is not null || direct.CurrentOvershield is not null))
+            VitalDiagnostics.Add($"{time:0.000}s DIRECT state={actors.GetValueOrDefault(channel)} health={direct.CurrentHealth} shield={direct.CurrentShield} overshield={direct.CurrentOvershield}");
+        if(CaptureDiagnostics && export is HealthSet healthSet && VitalDiagnostics.Count<300)
+            VitalDiagnostics.Add($"{time:0.000}s actor={actors.GetValueOrDefault(channel)} player={PlayerFor(actors.GetValueOrDefault(channel))} {JsonSerializer.Serialize(healthSet)}");
         if(CaptureDiagnostics && export is ExtractableItemData extractable)
             SpriteDiagnostics.Add($"{time:0.000}s component channel={channel} actor={actors.GetValueOrDefault(channel)} player={PlayerFor(actors.GetValueOrDefault(channel))} item={extractable.ItemDefinition?.Name}");
         if(CaptureDiagnostics && export is InventoryReplicator replicator)
@@ -402,14 +402,14 @@ public sealed class TelemetryReplayReader : ReplayReader
             state.Target=pickup.PickupTarget ?? state.Target;
             state.DroppedBy=pickup.PawnWhoDroppedPickup ?? state.DroppedBy;
             state.Picked=pickup.bPickedUp ?? state.Picked;
-            if(state.Item is {} tracked && state.DroppedBy is > 0 && !state.DropEmitted)
+            if(state.Item is {} dropped && state.DroppedBy is > 0 && !state.DropEmitted)
             {
-                transfers.Add((time,state.DroppedBy.Value,tracked,"Dropped",state.Count));
+                transfers.Add((time,state.DroppedBy.Value,dropped,"Dropped",state.Count));
                 state.DropEmitted=true;
             }
-            if(state.Picked && state.Item is {} tracked2 && state.Target is > 0 && !state.PickupEmitted)
+            if(state.Picked && state.Item is {} picked && state.Target is > 0 && !state.PickupEmitted)
             {
-                transfers.Add((time,state.Target.Value,tracked2,"Picked up",state.Count));
+                transfers.Add((time,state.Target.Value,picked,"Picked up",state.Count));
                 state.PickupEmitted=true;
             }
         }
@@ -427,7 +427,7 @@ public sealed class TelemetryReplayReader : ReplayReader
                 && weapons[weaponActor].Owner is > 0
                 && weapons[weaponActor].Item is {} inventoryItem)
                 quantityFrames.Add((time,weapons[weaponActor].Owner!.Value,weaponActor,inventoryItem,weapon.ItemCount.Value));
-            if(CaptureDiagnostics && weapons[weaponActor].Item is string appleItem2 && appleItem2.Contains("Apple_X"))
+            if(CaptureDiagnostics && weapons[weaponActor].Item is string updatedItem && updatedItem.Contains("Apple_X"))
                 ItemDiagnostics.Add($"{time:0.000}s APPLE UPDATE actor={weaponActor} player={PlayerFor(weapons[weaponActor].Owner)} owner={weapon.Owner?.Value} ammo={weapon.AmmoCount} instigator={weapon.Instigator} equip={weapon.bIsEquippingWeapon}");
             SpriteChanged(weaponActor,weapons[weaponActor].Owner,weapons[weaponActor].Item);
             if(CaptureDiagnostics && weapons[weaponActor].Item is string sprite && sprite.StartsWith("ESD_"))
@@ -441,16 +441,16 @@ public sealed class TelemetryReplayReader : ReplayReader
         {
             // The cue's channel actor is stored as the shooter and the hit actor as the victim. An
             // unknown channel gives 0.
-            uint damaged = actors.GetValueOrDefault(channel);
-            fatalHits.Add((time,hitActor,sourceWeapon,damaged,fatalCue.Location));
+            uint shooter = actors.GetValueOrDefault(channel);
+            fatalHits.Add((time,hitActor,sourceWeapon,shooter,fatalCue.Location));
             var impact=fatalCue.Location;
-            if(impact is not null)chestLedger.RecordFatalHit(damaged,hitActor,time,new Position(impact.X,impact.Y,impact.Z));
+            if(impact is not null)chestLedger.RecordFatalHit(shooter,hitActor,time,new Position(impact.X,impact.Y,impact.Z));
         }
         if(export is BatchedDamageCues{NonPlayerbIsFatal:true,NonPlayerHitActor:{} npcHitActor} npcCue)
         {
             // NPCs are hostile but not Players, so they must not write Killer/Victim telemetry.
-            uint damaged = actors.GetValueOrDefault(channel);
-            if(npcCue.NonPlayerLocation is{} impactLocation)chestLedger.RecordFatalHit(damaged,npcHitActor,time,new Position(impactLocation.X,impactLocation.Y,impactLocation.Z));
+            uint shooter = actors.GetValueOrDefault(channel);
+            if(npcCue.NonPlayerLocation is{} impactLocation)chestLedger.RecordFatalHit(shooter,npcHitActor,time,new Position(impactLocation.X,impactLocation.Y,impactLocation.Z));
         }
         if(export is CosmeticLoadout{ Slots: { } slots } && actors.TryGetValue(channel,out uint wearer))
             foreach(var slot in slots)
@@ -488,12 +488,12 @@ public sealed class TelemetryReplayReader : ReplayReader
             aircraft[channel]=flown;
         if(export is FortInventory inventory)
             Owner(channel,inventory);
-        if(export is FortPlayerState playerState && actors.TryGetValue(channel, out uint state2))
+        if(export is FortPlayerState playerState && actors.TryGetValue(channel, out uint stateActor))
         {
             int? playerId=playerState.PlayerId is uint stateId?(int)stateId:playerState.PlayerID;
-            if(playerId.HasValue)ids[state2]=playerId;
+            if(playerId.HasValue)ids[stateActor]=playerId;
             if(playerState.CachedLoadoutCharacterUngated?.Name is { } characterAsset)
-                stateOutfits[state2]=characterAsset;
+                stateOutfits[stateActor]=characterAsset;
         }
         if(export is PlayerPawn pawn && actors.TryGetValue(channel,out uint pawnActor))
         {
@@ -544,17 +544,17 @@ public sealed class TelemetryReplayReader : ReplayReader
     {
         base.OnNetDeltaRead(channel,update);
         if(update.Export is HealthSet healthDelta) RecordHealthSet(channel,healthDelta);
-        if(update.Export is FortPlayerState dp && dp.SimulatedAttributeValue is float damage)
+        if(update.Export is FortPlayerState attributeState && attributeState.SimulatedAttributeValue is float attributeValue)
             if(actors.TryGetValue(channel,out uint playerActor))
-                switch(dp.SimulatedAttributeName)
+                switch(attributeState.SimulatedAttributeName)
                 {
                     // "Shield" is treated as the maximum shield, not the current value.
-                    case "Health" or "CurrentHealth":RecordVitals(playerActor,damage);break;
-                    case "MaxHealth":RecordVitals(playerActor,maxHealth:damage);break;
-                    case "CurrentShield":RecordVitals(playerActor,shield:damage);break;
-                    case "Shield" or "MaxShield":RecordVitals(playerActor,maxShield:damage);break;
-                    case "CurrentOvershield":RecordVitals(playerActor,overshield:damage);break;
-                    case "MaxOvershield":RecordVitals(playerActor,maxOvershield:damage);break;
+                    case "Health" or "CurrentHealth":RecordVitals(playerActor,attributeValue);break;
+                    case "MaxHealth":RecordVitals(playerActor,maxHealth:attributeValue);break;
+                    case "CurrentShield":RecordVitals(playerActor,shield:attributeValue);break;
+                    case "Shield" or "MaxShield":RecordVitals(playerActor,maxShield:attributeValue);break;
+                    case "CurrentOvershield":RecordVitals(playerActor,overshield:attributeValue);break;
+                    case "MaxOvershield":RecordVitals(playerActor,maxOvershield:attributeValue);break;
                 }
         if(CaptureDiagnostics && update.Export is FortPlayerState attributes && VitalDiagnostics.Count<500)
             VitalDiagnostics.Add($"{time:0.000}s ATTRIBUTE state={actors.GetValueOrDefault(channel)} name={attributes.SimulatedAttributeName} value={attributes.SimulatedAttributeValue} deleted={update.Deleted}");
