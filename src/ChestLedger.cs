@@ -254,7 +254,7 @@ public sealed class ChestLedger
             // "_Crate_" actor. Take(2) is enough to tell a unique hit from an ambiguous one.
             var nearby = fatalHits.Where(hit => Math.Abs(hit.Time - source.Loot.Time) <= SnapshotWindowSeconds &&
                 (hit.Target == source.Actor || actors.GetValueOrDefault(hit.Target)?.Name?.Contains("_Crate_", StringComparison.OrdinalIgnoreCase) == true) &&
-                DistanceSquared(hit.Location, source.Loot.Location) <= 150.0 * 150.0)
+                DistanceSquared(hit.Location, source.Loot.Location) <= MaxHitDistanceCentimeters * MaxHitDistanceCentimeters)
                 .Distinct().Take(2).ToList();
             if (nearby.Count == 1) matches.Add((source, nearby[0]));
         }

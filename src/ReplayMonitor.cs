@@ -114,7 +114,7 @@ public sealed class ReplayMonitor(Database db,Settings settings) : IAsyncDisposa
        // already hold.
        var existed=db.Contains(hash);
        // A current hash is not decoded again, but it is still archived and marked done.
-       if(db.IsCurrent(hash,35))
+       if(db.IsCurrent(hash,ReplayParser.Version))
        {
         parsed=true;
         ArchiveReplay(copy,hash,info.Name);
@@ -163,7 +163,7 @@ public sealed class ReplayMonitor(Database db,Settings settings) : IAsyncDisposa
    {
     Report("Checking archived replay",name);
     await using var read=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read);var hash=Convert.ToHexString(await SHA256.HashDataAsync(read,stop.Token));
-    if(db.IsCurrent(hash,35)){skipped++;continue;}
+    if(db.IsCurrent(hash,ReplayParser.Version)){skipped++;continue;}
     Report("Decoding archived replay",name);var match=new ReplayParser().Parse(path,hash);
     if(db.Save(match,true)){imported++;db.Status(path,"Archive imported","Parsed and stored from archive");}else skipped++;
    }catch(OperationCanceledException){throw;}catch(Exception ex){stopped++;db.Status(path,"Archive scan failed",ex.Message);}
