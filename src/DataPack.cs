@@ -75,8 +75,8 @@ public static class DataPack
     /// </summary>
     public static string SafePath(string root, string relative)
     {
-        var fullRoot = System.IO.Path.GetFullPath(root).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
-        var full = System.IO.Path.GetFullPath(System.IO.Path.Combine(fullRoot, relative.Replace('/', System.IO.Path.DirectorySeparatorChar)));
+        var fullRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        var full = Path.GetFullPath(Path.Combine(fullRoot, relative.Replace('/', Path.DirectorySeparatorChar)));
         if (Path.IsPathRooted(relative) || relative.Contains(':') || !full.StartsWith(fullRoot, StringComparison.OrdinalIgnoreCase) ||
             relative.Split(['/', '\\']).Contains("..")) throw new InvalidDataException("Unsafe data-pack path.");
         return full;

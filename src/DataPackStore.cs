@@ -44,11 +44,11 @@ public sealed class DataPackStore : IDisposable
     public bool IsPacked => archive is not null;
     public DataPackStore(string source)
     {
-        source = System.IO.Path.GetFullPath(source);
+        source = Path.GetFullPath(source);
         if (!source.EndsWith(".fnpak", StringComparison.OrdinalIgnoreCase)) { Root = source; return; }
         // A packed store still reports the sibling "DataPack" folder as Root, so callers build the
         // same paths in both modes.
-        Root = Path.Combine(System.IO.Path.GetDirectoryName(source)!, "DataPack");
+        Root = Path.Combine(Path.GetDirectoryName(source)!, "DataPack");
         archive = ZipFile.OpenRead(source);
         try
         {

@@ -17,8 +17,7 @@ public static class InventoryProjection
 
     public static IReadOnlyList<InventorySlot> ForAccount(Match match, string accountId, double time)
     {
-        var player = match.Focus(accountId)?.Id;
-        return At(match, player, time);
+        return At(match, match.Focus(accountId)?.Id, time);
     }
 
     public static IReadOnlyList<InventorySlot> SpritesForAccount(Match match, string accountId, double time)

@@ -83,8 +83,7 @@ public partial class MainWindow : Window
         // Returns null, not an empty array, unless the focused participant for the configured
         // account is the replay's owner.
         if (match.Focus(settings.PlayerAccountId)?.Owner != true) return null;
-        var extracted = match.ExtractedSprites;
-        return extracted?.Select(storedSprite =>
+        return match.ExtractedSprites?.Select(storedSprite =>
         {
             var item = catalog.Find("weapon", storedSprite.ItemId) ?? catalog.Find("weapon", storedSprite.ItemId + "_Variant_A");
             return new SpriteCard(item?.Name ?? storedSprite.ItemId, Portrait(item?.Image)!, storedSprite.Mastered, storedSprite.ViaVictoryRoyale);

@@ -188,7 +188,7 @@ public partial class MainWindow : Window {
             if (!closing && !cancellation.IsCancellationRequested && selected == match) MapDownloadStatus.Text = $"{ex.Message} Using the coordinate map or configured local artwork.";
         }
     }
-    static System.Windows.Media.Imaging.BitmapImage LoadBitmap(string path) => AssetImages.Load(path);
+    static BitmapImage LoadBitmap(string path) => AssetImages.Load(path);
     void MapChanged(object sender, RoutedEventArgs e) {
         // Dragging the timeline during playback restarts the clock from the dragged position.
         // Moves made by playback itself are excluded.

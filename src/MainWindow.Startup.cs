@@ -53,10 +53,9 @@ public partial class MainWindow
             var imported = await databaseLoad;
             db = imported.Database;
             var (newCatalog, newSeasons, newArchive, newOutfits, newWeapons) = await catalogLoad;
-            IMapArchive archive = newArchive;
             catalog = newCatalog;
             seasons = newSeasons;
-            mapArchive = archive;
+            mapArchive = newArchive;
             outfitImages = newOutfits;
             weaponImages = newWeapons;
             ready = true;
@@ -103,14 +102,14 @@ public partial class MainWindow
         if (showcaseArgument is not null) await ShowcaseExport.Run(this, Path.GetFullPath(showcaseArgument[18..]));
     }
 }
-public partial class MainWindow : Window, IComponentConnector, IStyleConnector
+public partial class MainWindow : Window
 {
     (List<object> Imports, Dictionary<string, List<Ranking>> Rankings) OverviewState(ReplayOverview overview, List<Match> library, string account)
     {
         overview.Save(Settings.DataFolder);
         return (db.Imports(), Analytics.Rankings(library, account, catalog.WeaponName));
     }
-    IEnumerable<MainWindow.GameRow> RecentGameRows(IEnumerable<Match> library) => library.Select(m=>
+    IEnumerable<GameRow> RecentGameRows(IEnumerable<Match> library) => library.Select(m=>
     {
         var own = m.Focus(settings.PlayerAccountId);
         // Placement comes from the match when the focused participant is the owner, otherwise from
@@ -128,7 +127,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
     /// palette[2].
     /// </summary>
     static ChartSegment PlatformSegment(IGrouping<string, Participant> g, int i, string[] palette) => new ChartSegment(g.Key, g.Count(), palette[i % palette.Length], FaIcon.Platform(g.Key));
-    MainWindow.RosterEntry CreateRosterEntry(Participant p, Participant? owner)
+    RosterEntry CreateRosterEntry(Participant p, Participant? owner)
     {
         // A participant without an Id never matches an elimination, so its detail stays "—".
         var finalElimination = selected.Eliminations.LastOrDefault(e => Analytics.Final(e) && p.Id is not null && e.VictimId==p.Id);

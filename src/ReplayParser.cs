@@ -94,26 +94,23 @@ public sealed class ReplayParser
                 var name = p.PlayerName ?? (p.PlayerNameCustomOverride ?? p.StreamerModeName ?? "Unknown");
                 var bot = p.IsBot;
                 var platform = p.Platform ?? "Unknown";
-                var teamIndex = p.TeamIndex;
                 // The team position overrides only the owner's placement, and only when it is
                 // above zero, since zero means no position was recorded.
                 var placement = p.IsReplayOwner && (r.TeamStats?.Position ?? 0u) > 0
                     ? (int)r.TeamStats!.Position
                     : p.Placement;
-                var kills = p.Kills;
                 var cosmetics = p.Cosmetics?.Character ?? (p.Id is { } outfitId && outfitTable.TryGetValue(outfitId, out var outfit) ? outfit : "");
-                var isOwner = p.IsReplayOwner;
                 var participant = new Participant(
                     p.Id,
                     id,
                     name,
                     bot,
                     platform,
-                    teamIndex,
+                    p.TeamIndex,
                     placement,
-                    kills,
+                    p.Kills,
                     cosmetics,
-                    isOwner,
+                    p.IsReplayOwner,
                     p.Locations
                     .Where(l => l.ReplicatedMovement?.Location is not null)
                     .Select(l => new RoutePoint(
@@ -190,21 +187,18 @@ public sealed class ReplayParser
         match.Eliminations = r.KillFeed
             .Select(e =>
             {
-                var victimId = e.PlayerId;
                 var victimName = PlayerName(e.PlayerId, e.PlayerName);
-                var killerId = e.FinisherOrDowner;
                 var killerName = PlayerName(e.FinisherOrDowner, e.FinisherOrDownerName);
                 var cause = Cause(e.DeathTags, e.DeathCause);
                 var time = clock.FromWorld(e.ReplicatedWorldTimeSecondsDouble ?? e.ReplicatedWorldTimeSeconds ?? 0);
-                var position = e.DeathLocation is { } d ? Pos(d) : (Position?)null;
-                var elimination = new Elimination(victimId, victimName, killerId, killerName, cause, time, position, e.IsDowned, e.IsRevived)
+                var position = e.DeathLocation is { } d ? Pos(d) : null;
+                var elimination = new Elimination(e.PlayerId, victimName, e.FinisherOrDowner, killerName, cause, time, position, e.IsDowned, e.IsRevived)
                 {
                     CauseCode = e.DeathCause
                 };
-                var distance = e.Distance;
                 // Distance is in centimetres, so 2500 becomes 25 m. A negative or missing distance
                 // becomes null.
-                elimination.DistanceMeters = distance is >= 0f and var meters ? meters / 100d : null;
+                elimination.DistanceMeters = e.Distance is >= 0f and var meters ? meters / 100d : null;
                 return elimination;
             })
             .Distinct()

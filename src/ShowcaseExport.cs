@@ -90,8 +90,7 @@ internal static class ShowcaseExport
             Shot(window.Content as FrameworkElement, "18-sprites.png");
             ((Button)window.FindName("NavReplays")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await Task.Delay(200);
-            var games2 = (DataGrid)window.FindName("Games");
-            var viewButton = Descendants(games2).OfType<Button>().First(b => b.ToolTip?.ToString() == "View replay");
+            var viewButton = Descendants(games).OfType<Button>().First(b => b.ToolTip?.ToString() == "View replay");
             viewButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await Wait(() => ((FrameworkElement)window.FindName("MatchTab")).Visibility == Visibility.Visible &&
                               ((TextBlock)window.FindName("MapDownloadStatus")).Text.StartsWith("Bundled map"));
@@ -185,7 +184,7 @@ internal static class ShowcaseExport
             await Wait(() => ((DataGrid)window.FindName("MemberReplaysGrid")).Items.Count == 12);
             Shot(window.Content as FrameworkElement, "06-player-lists.png");
             window.Height = 1040;
-            var prompt = new UpdateInstallPrompt(window, DesktopUpdater.InstalledVersion!);
+            var prompt = new UpdateInstallPrompt(window, DesktopUpdater.InstalledVersion);
             prompt.Show();
             await Task.Delay(200);
             Shot(prompt.Content as FrameworkElement, "07-update-confirmation.png");
@@ -200,7 +199,7 @@ internal static class ShowcaseExport
             ((ComboBox)window.FindName("ThemeSelector")).SelectedValue = "treasure-hunters-dark";
             await Task.Delay(300);
             Shot(window.Content as FrameworkElement, "08-replays-dark.png");
-            games2.SelectedIndex = 0;
+            games.SelectedIndex = 0;
             await Task.Delay(500);
             ((Button)window.FindName("FullscreenButton")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await Task.Delay(400);
@@ -243,7 +242,7 @@ internal static class ShowcaseExport
                 // Guards against a region that falls entirely outside the render; CroppedBitmap
                 // needs a positive width and height.
                 if (right <= x || bottom <= y) throw new InvalidOperationException("The capture region is outside the screenshot.");
-                image = new CroppedBitmap(render, new Int32Rect((int)x, (int)y, (int)(right - x), (int)(bottom - y)));
+                image = new CroppedBitmap(render, new Int32Rect(x, y, right - x, bottom - y));
             }
             var png = new PngBitmapEncoder();
             png.Frames.Add(BitmapFrame.Create(image));

@@ -72,7 +72,7 @@ internal sealed class SpriteExtractionLedger
     {
         // A chest opens before its replicated component changes holders.
         var direct = deposits.Values.Where(d => d.Chest > 0 && (d.Item?.StartsWith("ESD_", StringComparison.OrdinalIgnoreCase) ?? false))
-            .OrderBy(d => d.Time).ToArray().Select(d => (Deposit: d, Pawns: CuePawns(d.Time, 0.22, 0.38))).ToArray();
+            .OrderBy(d => d.Time).Select(d => (Deposit: d, Pawns: CuePawns(d.Time, 0.22, 0.38))).ToArray();
         var reactions = new List<(double Time, ExtractedSprite Sprite)>();
         var recordedBackpacks = new HashSet<uint>();
         var usedHeldStarts = new HashSet<(double, uint)>();
