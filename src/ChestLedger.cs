@@ -33,7 +33,7 @@ public sealed class ChestLedger
 
     private readonly Dictionary<uint, ActorState> actors = new();
     private readonly Dictionary<string, Cycle> cycles = new();
-    private readonly Dictionary<string, (double Time, uint PlayerActor, string Type, string Event, string State)> events = new();
+    private readonly Dictionary<string, (double Time, uint PlayerActor, string Type, string Event, string Evidence)> events = new();
     private readonly List<DestroyedSource> destroyedSources = new();
     private readonly List<FatalHit> fatalHits = new();
 
@@ -275,7 +275,7 @@ public sealed class ChestLedger
     /// Events whose actor maps to no player are dropped. The rest are returned in time order.
     /// </summary>
     public List<ChestEvent> Events(Func<uint, int?> playerFor) =>
-        events.Select(p => new ChestEvent(p.Value.Time, playerFor(p.Value.PlayerActor), p.Value.Type, p.Value.Event, p.Key, p.Value.State))
+        events.Select(p => new ChestEvent(p.Value.Time, playerFor(p.Value.PlayerActor), p.Value.Type, p.Value.Event, p.Key, p.Value.Evidence))
               .Where(e => e.PlayerId != null)
               .OrderBy(e => e.Time)
               .ToList();

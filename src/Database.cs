@@ -85,10 +85,10 @@ public sealed class Database
         // is not recreated.
         c.CommandText="SELECT COUNT(*) FROM migrations WHERE name='default-player-lists-v1'";
         if((long)c.ExecuteScalar()! == 0){
-        using(var t0=db.BeginTransaction()){ c.Transaction=t0;
+        using(var defaultLists=db.BeginTransaction()){ c.Transaction=defaultLists;
         foreach(var name in new[]{"Stream Snipers","Friendly Stream Snipers","Community Members","Streamers"}){c.CommandText="INSERT OR IGNORE INTO player_lists(name,notify) VALUES($name,0)";c.Parameters.Clear();c.Parameters.AddWithValue("$name",name);c.ExecuteNonQuery();}
         // The command is reused after the commit, so its transaction is cleared.
-        c.Parameters.Clear();c.CommandText="INSERT OR IGNORE INTO migrations VALUES('default-player-lists-v1')";c.ExecuteNonQuery();t0.Commit();}c.Transaction=null;}
+        c.Parameters.Clear();c.CommandText="INSERT OR IGNORE INTO migrations VALUES('default-player-lists-v1')";c.ExecuteNonQuery();defaultLists.Commit();}c.Transaction=null;}
         c.CommandText="SELECT COUNT(*) FROM migrations WHERE name='replay-players-v1'";
         // The marker is inserted in the same transaction as the backfill, so a failed backfill
         // runs again on the next start.

@@ -35,7 +35,7 @@ public sealed class ReplayMonitor(Database db,Settings settings) : IAsyncDisposa
 {
  FileSystemWatcher watcher;readonly CancellationTokenSource stop=new();
  readonly System.Collections.Concurrent.ConcurrentDictionary<string,byte>pending=new(StringComparer.OrdinalIgnoreCase);
- readonly Dictionary<string,(long,DateTime seen,DateTime due,int attempts)>observations=new(StringComparer.OrdinalIgnoreCase);
+ readonly Dictionary<string,(long,DateTime write,DateTime due,int attempts)>observations=new(StringComparer.OrdinalIgnoreCase);
  readonly SemaphoreSlim wake=new(0,1);
  Task worker;int scanRequested;int archiveScanRequested;int completed,total,imported,skipped,waiting,stopped;
  public event Action<string> Changed;public event Action<ScanProgress> Progress;public event Action LibraryChanged;public event Action<Match> Imported;

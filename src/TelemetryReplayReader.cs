@@ -667,20 +667,20 @@ public sealed class TelemetryReplayReader : ReplayReader
         }
     }
 
-    public (string? Item,string? Evidence)FatalWeapon(Elimination encounter)
+    public (string? Item,string? Evidence)FatalWeapon(Elimination elimination)
     {
-        if(encounter.VictimId is null)return(null,null);
+        if(elimination.VictimId is null)return(null,null);
         // Hits within 1 s of the elimination must have a shooter that resolves to the killer. The
         // victim must resolve to the eliminated player. If the victim does not resolve at all, the
         // impact must lie within 200 units of the elimination position, which is a squared
         // distance of 40000.
-        var matches=fatalHits.Where(h=>Math.Abs(h.Time-encounter.Time)<=1
-            && PlayerFor(h.Shooter)==encounter.KillerId
-            && (PlayerFor(h.Victim)==encounter.VictimId
-                || PlayerFor(h.Victim) is null && h.Locator is {} v && encounter.Position is {} p && Math.Pow(v.X-p.X,2)+Math.Pow(v.Y-p.Y,2)+Math.Pow(v.Z-p.Z,2)<=40000)).ToList();
+        var matches=fatalHits.Where(h=>Math.Abs(h.Time-elimination.Time)<=1
+            && PlayerFor(h.Shooter)==elimination.KillerId
+            && (PlayerFor(h.Victim)==elimination.VictimId
+                || PlayerFor(h.Victim) is null && h.Locator is {} v && elimination.Position is {} p && Math.Pow(v.X-p.X,2)+Math.Pow(v.Y-p.Y,2)+Math.Pow(v.Z-p.Z,2)<=40000)).ToList();
         // An ambiguous result is never chosen: zero matches or several matches give no weapon.
         if(matches.Count!=1 || !weapons.TryGetValue(matches[0].Weapon,out var weapon))return(null,null);
-        return(weapon.Item,PlayerFor(matches[0].Victim)==encounter.VictimId ? "Fatal hit target and source weapon" : "Fatal hit matched by shooter, time and impact position (within 2 m)");
+        return(weapon.Item,PlayerFor(matches[0].Victim)==elimination.VictimId ? "Fatal hit target and source weapon" : "Fatal hit matched by shooter, time and impact position (within 2 m)");
     }
 
     public string FatalDiagnostics=>string.Join("\n",fatalHits.Select(h=>
